@@ -112,7 +112,7 @@ namespace Brironix.ERPAnalyser.Probe
         /// <summary>
         /// 100 names: each of five prefixes with 01 to 20, e.g. "Number01" through "CheckBox20".
         /// </summary>
-        private IList<string> UDColumnNames { get; } 
+        private List<string> UDColumnNames { get; } 
             = new string[] { "Number", "ShortChar", "Character", "Date", "CheckBox" }
                 .SelectMany( type => Enumerable.Range( 1, 20 ).Select( n => type + n.ToString().PadLeft( 2, '0' ) ) )
                 .ToList();

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Brironix.ERPAnalyser.Core;
 using Brironix.ERPAnalyser.Schema;
 using Newtonsoft.Json;
+using Formatting = Newtonsoft.Json.Formatting;
 using System.Data;
 
 namespace Brironix.ERPAnalyser.Probe
