@@ -136,10 +136,6 @@ class Reader:
     def value(self):
         """One RPC parameter value, read after its TYPE_INFO."""
         kind, = self.unpack("<B")
-        if kind in (0x63, 0x23):  # NTEXT, TEXT
-            self.take(9)
-            length, = self.unpack("<i")
-            return None if length < 0 else self.take(length).decode("utf-16-le" if kind == 0x63 else "latin-1")
         if kind in (0xE7, 0xEF, 0xA7):
             max_length, = self.unpack("<H")
             self.take(5)
@@ -157,7 +153,7 @@ class Reader:
                     return chunks.decode(encoding)
                 chunks += self.take(length)
         if kind in (0x6A, 0x6C):
-            size, precision, scale, length = self.unpack("<BBBB")
+            _, _, scale, length = self.unpack("<BBBB")
             if not length:
                 return None
             sign, = self.unpack("<B")
@@ -218,8 +214,6 @@ class Session(socketserver.BaseRequestHandler):
                 self.send(self.run(message[skip:].decode("utf-16-le"), {}, 0xFD))
             elif kind == 0x03:  # RPC: sp_executesql(statement, declarations, parameters...)
                 self.send(self.rpc(message))
-            elif kind == 0x06:  # attention
-                self.send(done(0xFD, 0x20))
 
     def rpc(self, message):
         reader = Reader(message)
@@ -240,8 +234,6 @@ class Session(socketserver.BaseRequestHandler):
 
     def run(self, query, params, done_token):
         try:
-            if re.match(r"\s*SET\s", query, re.I):
-                return done(done_token, 0)
             columns, rows = self.server.db.execute(query, params)
             return result_set(columns, rows) + done(done_token, 0x10, len(rows))
         except Exception as ex:
