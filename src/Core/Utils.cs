@@ -6,7 +6,6 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using Brironix.ERPAnalyser.Probe;
 using Newtonsoft.Json;
 
@@ -20,19 +19,7 @@ namespace Brironix.ERPAnalyser.Core
         /// </summary>
         public static string ExecuteSQLScript(string connectionString, string scriptName)
         {
-            var text = new StringBuilder();
-            using (var connection = new SqlConnection(connectionString))
-            using (var command = new SqlCommand(ReadScript(scriptName), connection))
-            {
-                connection.Open();
-                using (var reader = command.ExecuteReader())
-                {
-                    while (reader.Read())
-                        text.Append(reader.GetValue(0));
-                }
-            }
-
-            return text.ToString();
+            return string.Concat(ExecuteSQLScriptIntoTable(connectionString, scriptName).Rows.Cast<DataRow>().Select(row => row[0]));
         }
 
         public static DataTable ExecuteSQLScriptIntoTable(string connectionString, string scriptName)
