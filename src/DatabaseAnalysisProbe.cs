@@ -116,9 +116,9 @@ namespace Brironix.ERPAnalyser.Probe
 					throw ex;
 			}
 
-			// RunSQLDatabase returns a DBInfo even after a failure, so in practice this check only
-			// catches a failed assignment. Its Tables may still be null.
-			if (dbInfo == null)
+			// RunSQLDatabase returns a DBInfo with null Tables after a failure or when the table
+			// script gives no rows, so both are checked.
+			if (dbInfo?.Tables == null)
 				throw new NullReferenceException("Unable to Retrieve DB Info.");
 
 			Logger.DebugLogInformation($"obj : {JsonConvert.SerializeObject(dbAnalysis, Formatting.Indented)}");
@@ -244,7 +244,7 @@ namespace Brironix.ERPAnalyser.Probe
 
 		private DateTime? GetProgressLastFullBackupDate()
 		{
-			var data = Brironix.ERPAnalyser.Core.ProgressHelper.RunProgressCommand("proutil.bat", string.Format("{0} -C describe", Settings.Current.CurrentEnvironment.OpenEdgeDBPath), "");
+			var data = Brironix.ERPAnalyser.Core.ProgressHelper.RunProgressCommand("proutil.bat", string.Format("\"{0}\" -C describe", Settings.Current.CurrentEnvironment.OpenEdgeDBPath), "");
 			Logger.DebugLogInformation($"GetProgressLastFullBackupDate() : data : {JsonConvert.SerializeObject(data, Formatting.Indented)}");
 
 			var lines = data.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
@@ -349,10 +349,10 @@ namespace Brironix.ERPAnalyser.Probe
 										// name, so a table seen again in a later area is updated
 										// instead of added twice.
 										curentTable = tableList.FirstOrDefault(r => r.SchemaName.Equals(nameSplit[0]) && r.Name.Equals(nameSplit[1]));
+										isAnonymous = splitLine.Length == 1;
 										if (curentTable == null)
 										{
 											curentTable = new DBTable();
-											isAnonymous = splitLine.Length == 1;
 											curentTable.SchemaName = nameSplit[0];
 											curentTable.Name = nameSplit[1];
 											tableList.Add(curentTable);
@@ -509,7 +509,7 @@ namespace Brironix.ERPAnalyser.Probe
 
 					// Only non-empty definitions are written to disk and given a file and a line
 					// count. All procedures are still returned.
-					foreach (var sp in storedProcs.Where(v => v.Definition.Length > 0))
+					foreach (var sp in storedProcs.Where(v => v.Definition?.Length > 0))
 					{
 						var sqlSProcsLocation = Path.Combine(Settings.Current.BackupDataDirectory, "SQLStoredProcedures");
 						if (!Directory.Exists(sqlSProcsLocation))
@@ -565,7 +565,7 @@ namespace Brironix.ERPAnalyser.Probe
 
 				Logger.DebugLogInformation($"SQLViews() : views : {JsonConvert.SerializeObject(views, Formatting.Indented)}");
 
-				foreach (var view in views.Where(v => v.Definition.Length > 0))
+				foreach (var view in views.Where(v => v.Definition?.Length > 0))
 				{
 					var sqlViewsLocation = Path.Combine(Settings.Current.BackupDataDirectory, "SQLViews");
 					if (!Directory.Exists(sqlViewsLocation))

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Brironix.ERPAnalyser.Core;
 using Brironix.ERPAnalyser.Probe;
+using Brironix.ERPAnalyser.Schema;
 using Xunit;
 
 namespace Brironix.ERPAnalyser.Tests
@@ -36,12 +37,29 @@ namespace Brironix.ERPAnalyser.Tests
         [Fact]
         public void DescribeWithoutABackupLineGivesNoDate()
         {
-            var folder = Directory.CreateDirectory(Settings.Current.BackupDataDirectory).FullName;
-            File.Copy(Path.Combine(StandIns.Root, "stubs", "progress", "erp.dbanalys"), Path.Combine(folder, "erp.dbanalys"));
-            File.WriteAllLines(Path.Combine(folder, "erp.describe"), File.ReadAllLines(Path.Combine(StandIns.Root, "stubs", "progress", "erp.describe")).Where(l => !l.Contains("Last Full Backup Date")));
-            Settings.Current.CurrentEnvironment.OpenEdgeDBPath = Path.Combine(folder, "erp.db");
+            Assert.Null(RunOnChangedSample(d => d, d => d.Replace("Last Full Backup Date", "")).Environment.SoftwareAndPlatform.LastFullDBBackup);
+        }
 
-            Assert.Null(Program.RunProbes().Environment.SoftwareAndPlatform.LastFullDBBackup);
+        [Fact]
+        public void ATableSeenAgainWithItsNameAloneTakesTheFiguresOnTheNextLine()
+        {
+            var order = RunOnChangedSample(d => d.Replace("PUB.order                                  112500", "PUB.order\n                                           112500"), d => d)
+                .Environment.SoftwareAndPlatform.TopLargestTables.Single(t => t.TableName == "order");
+
+            Assert.Equal(new object[] { 112500, 0.8107m }, new object[] { order.Rows, order.TableSizeMB });
+        }
+
+        /// <summary>
+        /// Runs the probe on a copy of the sample database whose dbanalys and describe texts are changed.
+        /// </summary>
+        private static ReportAnalysis RunOnChangedSample(Func<string, string> dbanalys, Func<string, string> describe)
+        {
+            var folder = Directory.CreateDirectory(Settings.Current.BackupDataDirectory).FullName;
+            var sample = Path.Combine(StandIns.Root, "stubs", "progress", "erp.");
+            File.WriteAllText(Path.Combine(folder, "erp.dbanalys"), dbanalys(File.ReadAllText(sample + "dbanalys")));
+            File.WriteAllText(Path.Combine(folder, "erp.describe"), describe(File.ReadAllText(sample + "describe")));
+            Settings.Current.CurrentEnvironment.OpenEdgeDBPath = Path.Combine(folder, "erp.db");
+            return Program.RunProbes();
         }
     }
 

@@ -4,6 +4,7 @@ using System.Linq;
 using Brironix.ERPAnalyser.Core;
 using Brironix.ERPAnalyser.Probe;
 using Brironix.ERPAnalyser.Schema;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Brironix.ERPAnalyser.Tests
@@ -107,6 +108,21 @@ namespace Brironix.ERPAnalyser.Tests
             var probe = (DatabaseAnalysisProbe)Activator.CreateInstance(typeof(DatabaseAnalysisProbe), true);
 
             Assert.Equal("[{\"LoginName\":\"analyser\",\"LoginType\":\"SQL_LOGIN\",\"DefaultDBName\":\"ERP\",\"ServerRole\":\"sysadmin\"}]", probe.GetPermissionDetailsForUser());
+        }
+
+        [Fact]
+        public void TablesThatCannotBeReadStopTheAnalysis()
+        {
+            var data = JObject.Parse(File.ReadAllText(Path.Combine(StandIns.Root, "stubs", "sqlserver", "erp.json")));
+            data["tables"] = new JArray();
+            var dataFile = Path.Combine(Directory.CreateDirectory(Settings.Current.BackupDataDirectory).FullName, "no-tables.json");
+            File.WriteAllText(dataFile, data.ToString());
+
+            using (var standIn = new SqlServerStandIn(dataFile))
+            {
+                Settings.Current = standIn.LoadSettings();
+                Assert.Equal("Unable to Retrieve DB Info.", Assert.Throws<NullReferenceException>(() => Program.RunProbes()).Message);
+            }
         }
 
         [Fact]

@@ -37,14 +37,18 @@ namespace Brironix.ERPAnalyser.Tests
     }
 
     /// <summary>
-    /// Runs the SQL Server stand-in on a free port with stubs/sqlserver/erp.json.
+    /// Runs the SQL Server stand-in on a free port with stubs/sqlserver/erp.json, or the data file given.
     /// </summary>
     public sealed class SqlServerStandIn : IDisposable
     {
         private readonly Process _server;
         public int Port { get; }
 
-        public SqlServerStandIn()
+        public SqlServerStandIn() : this(Path.Combine(StandIns.Root, "stubs", "sqlserver", "erp.json"))
+        {
+        }
+
+        internal SqlServerStandIn(string dataFile)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -52,7 +56,7 @@ namespace Brironix.ERPAnalyser.Tests
             listener.Stop();
 
             var folder = Path.Combine(StandIns.Root, "stubs", "sqlserver");
-            _server = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(folder, "tds_server.py")}\" \"{Path.Combine(folder, "erp.json")}\" --port {Port}") { UseShellExecute = false });
+            _server = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(folder, "tds_server.py")}\" \"{dataFile}\" --port {Port}") { UseShellExecute = false });
             for (var tries = 0; ; tries++)
             {
                 try
