@@ -81,16 +81,16 @@ namespace Brironix.ERPAnalyser.Probe
 
             // Only system fields whose names are in UDColumnNames and which carry a label are
             // listed.
-            IEnumerable<ZDataField> uduTableData = from field in dataFields
+            IEnumerable<ZDataField> udFieldData = from field in dataFields
                                       where field.UDFieldLabel != ""
                                       where field.SystemFlag == true
                                       where this.UDColumnNames.Contains(field.DBFieldName)
                                select field;
             // Materialises once so the later Select does not query the database again.
-            uduTableData = uduTableData.ToList();
+            udFieldData = udFieldData.ToList();
 
 
-            var udColumns = uduTableData
+            var udColumns = udFieldData
                     .Select(field => new UDColumn
                     {
                         DBTableName = field.DBTableName,

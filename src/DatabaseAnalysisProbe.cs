@@ -83,16 +83,16 @@ namespace Brironix.ERPAnalyser.Probe
 				delegate { dbAnalysis = Utils.RunProbeScript<DatabaseAnalysisData>("CustomTables"); },
 				delegate { if (Settings.Current.CurrentEnvironment.IsPreE10)
 					{
-						var lastFullBackupDate2 = GetProgressLastFullBackupDate();
-						Logger.DebugLogInformation($"lastFullBackupDate : {lastFullBackupDate2}");
+						var progressLastFullBackupDate = GetProgressLastFullBackupDate();
+						Logger.DebugLogInformation($"lastFullBackupDate : {progressLastFullBackupDate}");
 
 						if (bProgress)
 						{
-							reportAnalysis.Environment.SoftwareAndPlatform.LastFullDBBackup = lastFullBackupDate2;
+							reportAnalysis.Environment.SoftwareAndPlatform.LastFullDBBackup = progressLastFullBackupDate;
 						}
 						else
 						{
-							reportAnalysis.Environment.SoftwareAndPlatform.LastDBSHBackup = lastFullBackupDate2;
+							reportAnalysis.Environment.SoftwareAndPlatform.LastDBSHBackup = progressLastFullBackupDate;
 						}
 					}
 				}
@@ -274,14 +274,14 @@ namespace Brironix.ERPAnalyser.Probe
 		/// </summary>
 		private string GetLineValue(IEnumerable<string> lines, string fieldName)
 		{
-			var x = lines.FirstOrDefault(r => r.IndexOf(fieldName, StringComparison.InvariantCultureIgnoreCase) > -1);
-			var ai = x?.Split(new[] { ':' }, 2);
-			if (ai == null || ai.Length <= 1)
+			var line = lines.FirstOrDefault(r => r.IndexOf(fieldName, StringComparison.InvariantCultureIgnoreCase) > -1);
+			var parts = line?.Split(new[] { ':' }, 2);
+			if (parts == null || parts.Length <= 1)
 			{
 				return string.Empty;
 			}
 
-			return ai[1].Trim();
+			return parts[1].Trim();
 		}
 
 		private DBInfo RunProgressDatabase()
@@ -293,7 +293,7 @@ namespace Brironix.ERPAnalyser.Probe
 
 			var lineNumber = -1;
 			var tableList = new List<DBTable>();
-			DBTable curentTable = null;
+			DBTable currentTable = null;
 
 			var isAnonymous = false;
 
@@ -348,19 +348,19 @@ namespace Brironix.ERPAnalyser.Probe
 										// Tables are matched by exact, case-sensitive schema and
 										// name, so a table seen again in a later area is updated
 										// instead of added twice.
-										curentTable = tableList.FirstOrDefault(r => r.SchemaName.Equals(nameSplit[0]) && r.Name.Equals(nameSplit[1]));
+										currentTable = tableList.FirstOrDefault(r => r.SchemaName.Equals(nameSplit[0]) && r.Name.Equals(nameSplit[1]));
 										isAnonymous = splitLine.Length == 1;
-										if (curentTable == null)
+										if (currentTable == null)
 										{
-											curentTable = new DBTable();
-											curentTable.SchemaName = nameSplit[0];
-											curentTable.Name = nameSplit[1];
-											tableList.Add(curentTable);
+											currentTable = new DBTable();
+											currentTable.SchemaName = nameSplit[0];
+											currentTable.Name = nameSplit[1];
+											tableList.Add(currentTable);
 										}
 									}
 									else
 									{
-										curentTable = null;
+										currentTable = null;
 									}
 								}
 								else
@@ -374,7 +374,7 @@ namespace Brironix.ERPAnalyser.Probe
 
 								// A name-only line has no figures yet, and an unrecognised name
 								// leaves no table to fill, so both cases are skipped.
-								if (splitLine.Length == 1 || curentTable == null)
+								if (splitLine.Length == 1 || currentTable == null)
 									continue;
 
 								//Read the table size
@@ -382,8 +382,8 @@ namespace Brironix.ERPAnalyser.Probe
 								// A records value that fails to parse becomes 0 rather than
 								// stopping the parse.
 								int.TryParse(splitLine[1 + schemaOffset], out records);
-								curentTable.Records = records;
-								curentTable.TableSizeMB = CalculateSizeMB(splitLine[2 + schemaOffset]);
+								currentTable.Records = records;
+								currentTable.TableSizeMB = CalculateSizeMB(splitLine[2 + schemaOffset]);
 							}
 							break;
 						case ProgressCurrentArea.IndexSchema:
@@ -397,26 +397,26 @@ namespace Brironix.ERPAnalyser.Probe
 									var nameSplit = splitLine[0].Split('.');
 									if (nameSplit.Length == 2)
 									{
-										curentTable = tableList.FirstOrDefault(r => r.SchemaName.Equals(nameSplit[0]) && r.Name.Equals(nameSplit[1]));
-										if (curentTable == null)
+										currentTable = tableList.FirstOrDefault(r => r.SchemaName.Equals(nameSplit[0]) && r.Name.Equals(nameSplit[1]));
+										if (currentTable == null)
 										{
-											curentTable = new DBTable();
-											curentTable.SchemaName = nameSplit[0];
-											curentTable.Name = nameSplit[1];
-											tableList.Add(curentTable);
+											currentTable = new DBTable();
+											currentTable.SchemaName = nameSplit[0];
+											currentTable.Name = nameSplit[1];
+											tableList.Add(currentTable);
 										}
 									}
 									else
 									{
-										curentTable = null;
+										currentTable = null;
 									}
 								}
 								else if (splitLine.Length > 5)
 								{
-									if (curentTable != null)
+									if (currentTable != null)
 									{
 										//Read the index size
-										curentTable.IndexSizeMB += CalculateSizeMB(splitLine[5]);
+										currentTable.IndexSizeMB += CalculateSizeMB(splitLine[5]);
 									}
 								}
 							}
