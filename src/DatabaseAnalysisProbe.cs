@@ -192,7 +192,7 @@ namespace Brironix.ERPAnalyser.Probe
 
 			// The largest tables by total size are taken, up to the 25 set by SqlComplexityFactor,
 			// and are then listed from smallest to largest.
-			reportAnalysis.Environment.SoftwareAndPlatform.TopLargestTables = dbInfo.Tables.OrderByDescending(r => r.TotalSizeMB).Take(SqlComplexityFactor).OrderBy(r => r.TotalSizeMB).Select(r => new Brironix.ERPAnalyser.Schema.DatabaseTable
+			reportAnalysis.Environment.SoftwareAndPlatform.TopLargestTables = dbInfo.Tables.OrderByDescending(r => r.TotalSizeMB).Take(SqlComplexityFactor).OrderBy(r => r.TotalSizeMB).Select(r => new DatabaseTable
 			{
 				SchemaName = r.SchemaName,
 				TableName = r.Name,
@@ -217,22 +217,17 @@ namespace Brironix.ERPAnalyser.Probe
 
 			// UD columns are grouped per table, so each extended table shows up once as a
 			// UserDefinedExtension entry that holds all of its columns.
-			var udFields = dbAnalysis.UDColumns.GroupBy(g => g.DBTableName).Select(g =>
+			var udFields = dbAnalysis.UDColumns.GroupBy(g => g.DBTableName).Select(g => new Brironix.ERPAnalyser.Schema.CustomTable
 			{
-				var customTable = new Brironix.ERPAnalyser.Schema.CustomTable
+				TableType = CustomTableType.UserDefinedExtension,
+				Compatible = true,
+				Name = g.First().DBTableName,
+				Columns = g.Select(c => new Brironix.ERPAnalyser.Schema.CustomColumn
 				{
-					TableType = CustomTableType.UserDefinedExtension,
-					Compatible = true,
-					Name = g.First().DBTableName,
-					Columns = g.Select(c => new Brironix.ERPAnalyser.Schema.CustomColumn
-					{
-						ColumnType = Brironix.ERPAnalyser.Schema.CustomColumn.ConvertStringToColumnType(c.DataType), 
-						ColumnName = c.ColumnName, 
-						Description = c.Description
-					}).ToList()
-				};
-				return customTable;
-
+					ColumnType = Brironix.ERPAnalyser.Schema.CustomColumn.ConvertStringToColumnType(c.DataType), 
+					ColumnName = c.ColumnName, 
+					Description = c.Description
+				}).ToList()
 			});
 
 			// udFields is a deferred query, so it is run both here and by AddRange. Each run
@@ -244,7 +239,7 @@ namespace Brironix.ERPAnalyser.Probe
 
 		private DateTime? GetProgressLastFullBackupDate()
 		{
-			var data = Brironix.ERPAnalyser.Core.ProgressHelper.RunProgressCommand("proutil.bat", string.Format("\"{0}\" -C describe", Settings.Current.CurrentEnvironment.OpenEdgeDBPath), "");
+			var data = ProgressHelper.RunProgressCommand("proutil.bat", string.Format("\"{0}\" -C describe", Settings.Current.CurrentEnvironment.OpenEdgeDBPath), "");
 			Logger.DebugLogInformation($"GetProgressLastFullBackupDate() : data : {JsonConvert.SerializeObject(data, Formatting.Indented)}");
 
 			var lines = data.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
@@ -286,7 +281,7 @@ namespace Brironix.ERPAnalyser.Probe
 
 		private DBInfo RunProgressDatabase()
 		{
-			var data = Brironix.ERPAnalyser.Core.ProgressHelper.RunProgressCommand("proutil.bat", string.Format("\"{0}\" -C dbanalys", Settings.Current.CurrentEnvironment.OpenEdgeDBPath), "");
+			var data = ProgressHelper.RunProgressCommand("proutil.bat", string.Format("\"{0}\" -C dbanalys", Settings.Current.CurrentEnvironment.OpenEdgeDBPath), "");
 			Logger.DebugLogInformation($"RunProgressDatabase() : data : {JsonConvert.SerializeObject(data, Formatting.Indented)}");
 
 			var lines = data.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
@@ -745,7 +740,7 @@ namespace Brironix.ERPAnalyser.Probe
                                               ELSE 'Public' END AS 'ServerRole'
                                     FROM sys.server_principals a  JOIN master..syslogins b ON a.sid = b.sid WHERE a.type <> 'R' and a.name like '{0}'", loginName.Replace("'", "''"));
 
-				return Brironix.ERPAnalyser.Core.Utils.ExecuteSQLQuery(Settings.Current.CurrentEnvironment.SQLDefaultConnectionString, sqlQuery);
+				return Utils.ExecuteSQLQuery(Settings.Current.CurrentEnvironment.SQLDefaultConnectionString, sqlQuery);
 			}
 			catch (Exception ex)
 			{
